@@ -37,6 +37,7 @@ namespace CyvaTra
         internal static ConfigEntry<bool> ShowMainMenuLogo;
         internal static ConfigEntry<bool> ShowActiveModList;
         internal static ConfigEntry<bool> ShowModVersions;
+        internal static ConfigEntry<string> PackageApiUrl;
         internal static ConfigEntry<bool> IncludeHubInList;
         internal static ConfigEntry<bool> ShowModListBackground;
         internal static ConfigEntry<int> ModListColumns;
@@ -67,7 +68,7 @@ namespace CyvaTra
             "com.elvotia.transporter", "com.elvotia.skald", "com.elvotia.dvergarskytram", "com.elvotia.smidrworks",
             "com.elvotia.ransnet", "com.elvotia.dockfortress", "com.elvotia.odinseye", "com.elvotia.skyherd",
             "com.elvotia.ymirsmarrow", "com.elvotia.chucknorse", "com.elvotia.landdrakkar", "com.elvotia.dropcrate",
-            "com.elvotia.raiders", "com.elvotia.hoardgoblin", "com.elvotia.brasseye", "com.elvotia.brasseye",
+            "com.elvotia.raiders", "com.elvotia.hoardgoblin", "com.elvotia.brasseye",
             "com.elvotia.trophyspike", "com.elvotia.torgue", "com.elvotia.vending", "com.elvotia.underdome"
         };
 
@@ -102,6 +103,7 @@ namespace CyvaTra
             ShowMainMenuLogo = Config.Bind("MainMenu", "ShowLogo", true, "Show the ELVOTIA logo on the Valheim main menu.");
             ShowActiveModList = Config.Bind("MainMenu", "ShowActiveModList", true, "Show the list of active ELVOTIA mods loaded on the main menu.");
             ShowModVersions = Config.Bind("MainMenu", "ShowModVersions", true, "Show a light beside each active mod: green when this build is the latest ELVOTIA package on Thunderstore, yellow when a newer one is published, gray when it is not published there. The list carries a key for those lights.");
+            PackageApiUrl = Config.Bind("MainMenu", "PackageApiUrl", "https://thunderstore.io/api/experimental/package/ELVOTIA/", "Address of the package API the version lights ask. The package name and a slash are added to it.");
             IncludeHubInList = Config.Bind("MainMenu", "IncludeHubInList", false, "Include CyvaTra itself in the active ELVOTIA mods list count and items.");
             ShowModListBackground = Config.Bind("MainMenu", "ShowModListBackground", true, "Show a subtle dark backing panel behind the active mod list for readability.");
             ModListColumns = Config.Bind("MainMenu", "ModListColumns", 2, new ConfigDescription("Number of columns for the active ELVOTIA mods list.", new AcceptableValueRange<int>(1, 4)));

@@ -163,7 +163,10 @@ namespace CyvaTra
                 sb.Append("{\"id\":\"").Append(Escape(link.Id)).Append("\"");
                 sb.Append(",\"name\":\"").Append(Escape(link.Label)).Append("\"");
                 sb.Append(",\"port\":").Append(link.Port);
-                sb.Append(",\"up\":").Append(IsUp(link.Port) ? "true" : "false");
+                // The hub is busy answering this request on its only listener thread, so a probe of
+                // its own port would time out; its own entry is up because it is answering.
+                bool up = link.Port == CyvaTraPlugin.WebPort.Value || IsUp(link.Port);
+                sb.Append(",\"up\":").Append(up ? "true" : "false");
                 sb.Append("}");
             }
             sb.Append("]}");
@@ -205,7 +208,7 @@ body{margin:0;background:#10151c;color:#dce3ec;font-size:14px}
 h1{margin:10px 0;font-size:20px;color:#9fd7ff}
 h1 small{color:#6b7f8c;font-weight:400}
 .sub{color:#7f8fa0;font-size:13px;margin-bottom:16px}
-" + MyMods.Web.WebNav.Css + @"
+" + MyMods.Web.WebNav.Style + @"
 .grid{display:grid;grid-template-columns:repeat(auto-fill,minmax(240px,1fr));gap:12px}
 .card{background:#151e28;border:1px solid #28363f;border-radius:8px;padding:14px;display:flex;flex-direction:column;gap:10px}
 .card .name{font-size:15px;font-weight:600;color:#e6f4ff}

@@ -54,6 +54,7 @@ namespace CyvaTra
             public string Name;
             public string Package;
             public string Local;
+            public string BaseUrl;
         }
 
         /// <summary>
@@ -765,7 +766,8 @@ namespace CyvaTra
                     Guid = info.Metadata.GUID,
                     Name = GetDisplayName(info),
                     Package = PackageName(info),
-                    Local = info.Metadata.Version != null ? info.Metadata.Version.ToString() : ""
+                    Local = info.Metadata.Version != null ? info.Metadata.Version.ToString() : "",
+                    BaseUrl = CyvaTraPlugin.PackageApiUrl.Value
                 });
             }
 
@@ -853,8 +855,9 @@ namespace CyvaTra
             // A mod with no derivable package shows as Unpublished and sends no request.
             if (string.IsNullOrEmpty(job.Package)) return Freshness.Unpublished;
 
-            // The namespace is fixed, and only the package segment varies per mod.
-            string url = "https://thunderstore.io/api/experimental/package/ELVOTIA/" + job.Package + "/";
+            // The base address comes from the PackageApiUrl setting, and only the package segment
+            // varies per mod.
+            string url = job.BaseUrl + job.Package + "/";
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
