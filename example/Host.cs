@@ -13,7 +13,7 @@ namespace CyvaTra.Example
     /// <summary>
     /// The host's part around the plug-in, as BepInEx and the game play it: the main menu and
     /// the vanilla prefabs, the plug-ins loaded as the chainloader loads them, Jotunn's events,
-    /// the frames, and a world with a local player to enter and leave.
+    /// the frames, and a world with a local player to enter.
     /// </summary>
     public sealed class Host
     {
@@ -21,7 +21,6 @@ namespace CyvaTra.Example
 
         private GameObject m_manager;
         private GameObject m_menu;
-        private readonly List<GameObject> m_world = new List<GameObject>();
 
         public GameObject Hammer { get; private set; }
         public PieceTable HammerTable { get; private set; }
@@ -49,8 +48,8 @@ namespace CyvaTra.Example
         /// <summary>Ends the plug-ins as the game's exit does: their object is destroyed.</summary>
         public void Stop() { UnityEngine.Object.Destroy(m_manager); }
 
-        /// <summary>The start scene: the menu canvas, its main menu and the version label.</summary>
-        public void ShowMainMenu()
+        // The start scene: the menu canvas, its main menu and the version label.
+        private void ShowMainMenu()
         {
             SceneManager.LoadScene("start");
             m_menu = new GameObject("GuiRoot");
@@ -72,17 +71,14 @@ namespace CyvaTra.Example
         {
             UnityEngine.Object.Destroy(m_menu);
             SceneManager.LoadScene("main");
-            m_world.Add(new GameObject("_NetworkRoot"));
-            m_world[0].AddComponent<ZNet>();
+            new GameObject("_NetworkRoot").AddComponent<ZNet>();
+            new GameObject("Main Camera").AddComponent<GameCamera>();
             var playerObject = new GameObject("Player");
-            m_world.Add(playerObject);
             Player.m_localPlayer = playerObject.AddComponent<Player>();
             playerObject.AddComponent<PlayerController>();
             var visual = new GameObject("Visual");
             visual.transform.SetParent(playerObject.transform, false);
             visual.AddComponent<VisEquipment>();
-            m_world.Add(new GameObject("Main Camera"));
-            m_world[2].AddComponent<GameCamera>();
             return Player.m_localPlayer;
         }
 
@@ -94,13 +90,6 @@ namespace CyvaTra.Example
             held.transform.SetParent(player.GetComponentInChildren<VisEquipment>().transform, false);
             player.SetPlaceMode(tool.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces);
             return held;
-        }
-
-        public void LeaveWorld()
-        {
-            foreach (GameObject obj in m_world) UnityEngine.Object.Destroy(obj);
-            m_world.Clear();
-            ShowMainMenu();
         }
 
         private void MakeVanillaPrefabs()

@@ -52,13 +52,7 @@ namespace CyvaTra.Tests
 
         public static Transform Under(Transform root, string name)
         {
-            if (root.name == name) return root;
-            for (int i = 0; i < root.childCount; i++)
-            {
-                Transform hit = Under(root.GetChild(i), name);
-                if (hit != null) return hit;
-            }
-            return null;
+            return (Transform)Private.Call(typeof(ELVOTIAHammer), "FindNamed", root, name);
         }
     }
 
