@@ -49,7 +49,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
-        public string Location { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         internal Type PluginType { get; set; }
     }
@@ -71,7 +70,6 @@ namespace BepInEx
 
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
-        public PluginInfo Info { get; internal set; }
     }
 }
 
@@ -102,7 +100,7 @@ namespace BepInEx.Bootstrap
                     log.LogWarning("Skipping [" + metadata.Name + "] because a plugin with its GUID is already loaded.");
                     continue;
                 }
-                pending.Add(new PluginInfo { Metadata = metadata, Dependencies = type.GetCustomAttributes<BepInDependency>().ToArray(), Location = type.Assembly.Location, PluginType = type });
+                pending.Add(new PluginInfo { Metadata = metadata, Dependencies = type.GetCustomAttributes<BepInDependency>().ToArray(), PluginType = type });
             }
             var manager = new GameObject("BepInEx_Manager");
             while (pending.Count > 0)
@@ -120,7 +118,6 @@ namespace BepInEx.Bootstrap
                 PluginInfos[next.Metadata.GUID] = next;
                 log.LogInfo("Loading [" + next.Metadata.Name + " " + next.Metadata.Version + "]");
                 next.Instance = (BaseUnityPlugin)manager.AddComponent(next.PluginType);
-                next.Instance.Info = next;
             }
             return manager;
         }

@@ -58,7 +58,6 @@ namespace UnityEngine
     public sealed class GUIContent
     {
         public static GUIContent none { get; } = new GUIContent();
-        public string text { get; set; } = "";
     }
 
     public static class GUI

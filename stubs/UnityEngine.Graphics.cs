@@ -186,7 +186,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) { m_pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) { return m_pixels[y * width + x]; }
         public void SetPixels(Color[] colors) { Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length)); }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -213,11 +212,10 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite { texture = texture };
         }
     }
 
