@@ -61,6 +61,8 @@ namespace CyvaTra
             public Piece Piece;
             public string CategoryName;
             public Piece.PieceCategory Category;
+            // Adopted by CollectStrays rather than routed for a listed mod.
+            public bool Stray;
         }
 
         /// <summary>
@@ -489,8 +491,14 @@ namespace CyvaTra
             int count = 0;
             foreach (GameObject prefab in vanilla.m_pieces)
             {
-                // Pieces already adopted, and the repair and remove tools, are skipped.
-                if (prefab == null || s_pieces.ContainsKey(prefab.GetInstanceID())) continue;
+                // Pieces already adopted, and the repair and remove tools, are skipped. A stray
+                // adopted on an earlier pass still counts, so the total stays the same.
+                if (prefab == null) continue;
+                if (s_pieces.TryGetValue(prefab.GetInstanceID(), out Routed adopted))
+                {
+                    if (adopted.Stray && adopted.Piece != null) count++;
+                    continue;
+                }
                 Piece piece = prefab.GetComponent<Piece>();
                 if (piece == null || piece.m_repairPiece || piece.m_removePiece) continue;
 
@@ -510,6 +518,7 @@ namespace CyvaTra
                 if (!owners.TryGetValue(prefab.name, out guid) || string.IsNullOrEmpty(guid)) guid = "ELVOTIA";
 
                 Adopt(guid, piece, prefab, shared);
+                s_pieces[prefab.GetInstanceID()].Stray = true;
                 count++;
             }
             return count;

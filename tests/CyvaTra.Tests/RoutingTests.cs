@@ -36,6 +36,20 @@ namespace CyvaTra.Tests
         }
 
         [Fact]
+        public void AStrayOnTheSharedCategoryCountsOnEveryPass()
+        {
+            if (Isolated.Outside()) return;
+            using (var game = new Game("", typeof(PebbleMod), typeof(BannersMod)))
+            {
+                game.Host.Run(3.5f);
+                Assert.Equal(3, CyvaTraPlugin.RoutedPieceCount);
+                Assert.Single(game.Log.Split('\n').Where(line => line.Contains("CyvaTra: routed")));
+                Assert.Contains("com.elvotia.pebble=2", game.Log);
+                Assert.Contains(" | hammer-only=1", game.Log);
+            }
+        }
+
+        [Fact]
         public void ExclusiveCategoryClearsUsageAndUnlockOffKeepsTheStation()
         {
             if (Isolated.Outside()) return;
