@@ -144,13 +144,7 @@ namespace UnityEngine
             if (type.IsSerializable && type.Assembly != typeof(object).Assembly)
             {
                 object copy = RuntimeHelpers.GetUninitializedObject(type);
-                for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
-                {
-                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        field.SetValue(copy, CopyValue(field.GetValue(value), map));
-                    }
-                }
+                CopyFields(value, copy, map);
                 return copy;
             }
             return value;
