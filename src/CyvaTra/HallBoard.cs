@@ -59,6 +59,11 @@ namespace CyvaTra
         /// next Update.
         /// </summary>
         private static bool s_escapeHeld;
+        /// <summary>
+        /// Set by the Update that sees Escape and acted on by the next one, so that the tabs' OnGUI
+        /// in between, which sees the same key, can still hold it.
+        /// </summary>
+        private static bool s_escapePending;
         private static bool s_compact;
         private static bool s_placed;
         private static Rect s_window;
@@ -163,6 +168,7 @@ namespace CyvaTra
             Instance.m_open = false;
             s_yield = false;
             s_escapeHeld = false;
+            s_escapePending = false;
             s_dragging = false;
             // Leaves the cursor free when the inventory is still showing, since that screen also
             // needs the mouse.
@@ -223,7 +229,7 @@ namespace CyvaTra
             return true;
         }
 
-        /// <summary>A foreign tab calls this from its own OnGUI when it has closed itself on Escape, which means the key must not also close the board in the same frame.</summary>
+        /// <summary>A foreign tab calls this from its own OnGUI when it has closed itself on Escape, which means the key must not also close the board.</summary>
         public static void HoldEscape()
         {
             s_escapeHeld = true;
@@ -262,10 +268,12 @@ namespace CyvaTra
                 return;
             }
 
-            // Captured and cleared at once so a tab's HoldEscape affects exactly this frame's
-            // Escape handling.
+            // Captured and cleared at once so a tab's HoldEscape affects exactly the Escape seen
+            // by the Update before it.
             bool handed = s_escapeHeld;
             s_escapeHeld = false;
+            bool escape = s_escapePending;
+            s_escapePending = false;
 
             Player player = Player.m_localPlayer;
             // The board closes itself if the player dies, leaves, or the pause menu comes up.
@@ -288,6 +296,12 @@ namespace CyvaTra
                 return;
             }
 
+            if (escape && !handed)
+            {
+                Close();
+                return;
+            }
+
             if (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB"))
             {
                 // First Escape only drops text-field focus; a second Escape is needed to close the
@@ -296,9 +310,9 @@ namespace CyvaTra
                 {
                     GUIUtility.keyboardControl = 0;
                 }
-                else if (!s_yield && !handed)
+                else if (!s_yield)
                 {
-                    Close();
+                    s_escapePending = true;
                 }
             }
         }

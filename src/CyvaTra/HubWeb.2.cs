@@ -2,10 +2,10 @@ using System;
 using System.Net;
 using System.Text;
 using System.Threading;
-using Jotunn.Logger;
+using Logger = Jotunn.Logger;
 using MyMods.Web;
 
-namespace CyvaTra
+namespace CyvaTra.Older
 {
     // Standalone status page on the shared hub port.
     //
@@ -201,7 +201,7 @@ body{margin:0;background:#10151c;color:#dce3ec;font-size:14px}
 h1{margin:10px 0;font-size:20px;color:#9fd7ff}
 h1 small{color:#6b7f8c;font-weight:400}
 .sub{color:#7f8fa0;font-size:13px;margin-bottom:16px}
-" + WebNav.NavCss + @"
+" + WebNav.Style + @"
 .grid{display:grid;grid-template-columns:repeat(auto-fill,minmax(240px,1fr));gap:12px}
 .card{background:#151e28;border:1px solid #28363f;border-radius:8px;padding:14px;display:flex;flex-direction:column;gap:10px}
 .card .name{font-size:15px;font-weight:600;color:#e6f4ff}

@@ -873,10 +873,10 @@ namespace CyvaTra
                 using (Stream stream = response.GetResponseStream())
                 using (StreamReader reader = new StreamReader(stream ?? Stream.Null))
                 {
-                    // Only a single read of at most 4096 characters is examined, so version_number
-                    // has to appear within that text.
+                    // Only the first 4096 characters are examined, so version_number has to appear
+                    // within that text. ReadBlock waits for them, as the reply can come in pieces.
                     char[] buffer = new char[4096];
-                    int read = reader.Read(buffer, 0, buffer.Length);
+                    int read = reader.ReadBlock(buffer, 0, buffer.Length);
                     string body = read > 0 ? new string(buffer, 0, read) : "";
 
                     string latest = ReadVersionNumber(body);

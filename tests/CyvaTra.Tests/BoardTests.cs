@@ -108,8 +108,12 @@ namespace CyvaTra.Tests
             if (Isolated.Outside()) return;
             using (var game = new Game())
             {
-                bool hold = false;
-                HallBoard.Register("bounties", "Bounties", 1, body => { if (hold) HallBoard.HoldEscape(); });
+                // A tab with a sub-menu of its own closes it on Escape in its OnGUI and holds the key.
+                bool subMenu = false;
+                HallBoard.Register("bounties", "Bounties", 1, body =>
+                {
+                    if (subMenu && Input.GetKeyDown(KeyCode.Escape)) { subMenu = false; HallBoard.HoldEscape(); }
+                });
                 game.Host.EnterWorld();
                 HallBoard.Open("bounties");
 
@@ -123,10 +127,9 @@ namespace CyvaTra.Tests
                 Assert.True(HallBoard.IsOpen);
                 HallBoard.SetYield(false);
 
-                hold = true;
-                game.Host.Frame();
-                hold = false;
+                subMenu = true;
                 Tap(game, KeyCode.Escape);
+                Assert.False(subMenu);
                 Assert.True(HallBoard.IsOpen);
 
                 Tap(game, KeyCode.Escape);

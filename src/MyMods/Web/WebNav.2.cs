@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace MyMods.Web
+namespace MyMods.Web.Older
 {
     /// <summary>
     /// Shared top-nav strip for the per-mod dashboards and the CyvaTra index.
