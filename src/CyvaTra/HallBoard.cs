@@ -388,12 +388,12 @@ namespace CyvaTra
             // and the size toggle furthest left.
             Rect close = TakeButton(ref right, rowY, 24f);
             Rect up = TakeButton(ref right, rowY, 36f);
-            Rect leader = TakeButton(ref right, rowY, 44f);
+            Rect percent = TakeButton(ref right, rowY, 44f);
             Rect down = TakeButton(ref right, rowY, 36f);
-            Rect save = TakeButton(ref right, rowY, 44f);
+            Rect resize = TakeButton(ref right, rowY, 44f);
 
             // The label shows the size the click switches to, not the current one.
-            if (Button(save, s_compact ? "80%" : "30%", ColGold))
+            if (Button(resize, s_compact ? "80%" : "30%", ColGold))
             {
                 // Place the window afresh for the new size instead of reusing the old position.
                 s_compact = !s_compact;
@@ -406,7 +406,7 @@ namespace CyvaTra
                 NudgeFont(-10);
             }
 
-            GUI.Label(leader, TextScale.ToString("0%"), Style(12, true, TextAnchor.MiddleCenter, ColGold));
+            GUI.Label(percent, TextScale.ToString("0%"), Style(12, true, TextAnchor.MiddleCenter, ColGold));
 
             if (NudgeButton(up, "A+"))
             {
@@ -438,15 +438,14 @@ namespace CyvaTra
 
         private static void PlaceWindow()
         {
-            bool compact = s_compact;
-            float width = Screen.width * (compact ? 0.30f : 0.80f);
+            float width = Screen.width * (s_compact ? 0.30f : 0.80f);
             // Compact mode is a tall strip: 30% of the width and the full height less a 16px
             // margin on each side.
-            float height = compact ? Screen.height - 32f : Screen.height * 0.80f;
+            float height = s_compact ? Screen.height - 32f : Screen.height * 0.80f;
             if (!s_placed)
             {
-                float startX = compact ? 16f : (Screen.width - width) * 0.5f;
-                float startY = compact ? 16f : (Screen.height - height) * 0.5f;
+                float startX = s_compact ? 16f : (Screen.width - width) * 0.5f;
+                float startY = s_compact ? 16f : (Screen.height - height) * 0.5f;
                 s_window = new Rect(startX, startY, width, height);
                 s_placed = true;
             }
