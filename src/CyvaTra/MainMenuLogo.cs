@@ -247,7 +247,6 @@ namespace CyvaTra
             const float paddingX = 16f;
             const float paddingTop = 12f;
             const float headerHeight = 28f;
-            const float legendHeight = LegendHeight;
 
             int numCols = 1;
             int itemsPerCol = 0;
@@ -274,10 +273,10 @@ namespace CyvaTra
                 float listHeight = itemsPerCol * rowHeight; // single-line rows
                 // For example, 2 columns of 200 give 400 + 22 gap + 32 padding = 454.
                 listWidth = numCols * colWidth + (numCols - 1) * colGap + paddingX * 2;
-                float lgnd = CyvaTraPlugin.ShowModVersions.Value ? legendHeight : 0f;
+                float legend = CyvaTraPlugin.ShowModVersions.Value ? LegendHeight : 0f;
                 // Stacks top padding, header, a 10 px gap, the rows, the optional legend and 14 px
                 // of bottom room. This must match colTop and colBottom in AttachModList.
-                panelHeight = paddingTop + headerHeight + 10f + listHeight + lgnd + 14f;
+                panelHeight = paddingTop + headerHeight + 10f + listHeight + legend + 14f;
             }
 
             // Size the container to whichever element is wider, then center both inside it.
@@ -421,10 +420,10 @@ namespace CyvaTra
 
                 // --- Columns, each holding a chunk of the alphabetized list ---
                 bool showVersions = CyvaTraPlugin.ShowModVersions.Value;
-                float stampColumn = showVersions ? 20f : 0f;
+                float lightColumn = showVersions ? 20f : 0f;
                 // For example, a 200 px column with versions shown leaves 200 − 20 − 8 = 172 px
                 // for the name.
-                float nameWidth = colWidth - stampColumn - 8f;
+                float nameWidth = colWidth - lightColumn - 8f;
                 float colTop = paddingTop + headerHeight + 10f;
                 for (int col = 0; col < numCols; col++)
                 {
@@ -869,7 +868,7 @@ namespace CyvaTra
                 // Thunderstore reports an unknown package as 404. That is a
                 // real answer, not a network failure, so it shouldn't count
                 // towards the circuit breaker.
-                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (WebResponse response = request.GetResponse())
                 using (Stream stream = response.GetResponseStream())
                 using (StreamReader reader = new StreamReader(stream ?? Stream.Null))
                 {
@@ -951,12 +950,12 @@ namespace CyvaTra
 
             // Finds the next double quote after the key, which opens the value. For
             // "version_number": "1.2.3", the text between that quote and the next one is 1.2.3.
-            int colon = json.IndexOf('"', keyIndex + key.Length);
-            if (colon < 0) return null;
-            int end = json.IndexOf('"', colon + 1);
+            int open = json.IndexOf('"', keyIndex + key.Length);
+            if (open < 0) return null;
+            int end = json.IndexOf('"', open + 1);
             if (end < 0) return null;
 
-            return json.Substring(colon + 1, end - colon - 1);
+            return json.Substring(open + 1, end - open - 1);
         }
 
         private static bool IsNewer(string remote, string local)
