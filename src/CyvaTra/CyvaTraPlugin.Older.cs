@@ -297,12 +297,10 @@ namespace CyvaTra
             try
             {
                 string catName = CategoryName.Value;
-                PieceManager pm = PieceManager.Instance;
-
                 // AddPieceCategory is idempotent: the first caller creates the category,
                 // every later caller gets the same instance back, whatever their order.
                 Piece.PieceCategory category =
-                    pm.AddPieceCategory("Hammer", catName);
+                    PieceManager.Instance.AddPieceCategory("Hammer", catName);
 
                 int total = 0;
                 StringBuilder breakdown = new StringBuilder();

@@ -392,8 +392,7 @@ namespace CyvaTra
         {
             if (s_item != null)
             {
-                Transform t = s_item.transform;
-                ApplyNamed(t, pose);
+                ApplyNamed(s_item.transform, pose);
             }
 
             Player player = Player.m_localPlayer;

@@ -133,7 +133,7 @@ namespace CyvaTra
                 req.Timeout = 250;
                 req.ReadWriteTimeout = 250;
                 req.Method = "GET";
-                using (var resp = (HttpWebResponse)req.GetResponse())
+                using (req.GetResponse())
                 {
                     return true;
                 }

@@ -131,7 +131,7 @@ namespace CyvaTra.Older
                 request.Timeout = 250;
                 request.ReadWriteTimeout = 250;
                 request.Method = "GET";
-                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (request.GetResponse())
                 {
                     return true;
                 }
